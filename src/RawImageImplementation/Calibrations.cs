@@ -5,11 +5,10 @@ using System.Windows;
 
 using Rendario.Common.Quantities;
 using Rendario.ImageProcessing.Interface.Raw;
-using Rendario.ImageProcessing.RawImageImplementation.Helpers;
 using Rendario.Imaging;
 
 using Note = Rendario.Imaging.RIPL.Note;
-using static Rendario.ImageProcessing.Interface.Raw.Enums;
+using Rendario.ImageProcessing.Interface.Raw.Enums;
 
 namespace Rendario.ImageProcessing.RawImageImplementation
 {

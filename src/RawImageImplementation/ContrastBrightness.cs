@@ -353,7 +353,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
             }
             listOfPolygons.Add(polygonToDraw);
             // A thickness of -1 fills the contour, so the mask covers the polygon's interior.
-            Cv2.DrawContours(polyMask, listOfPolygons, -1, 255, -1);
+            Cv2.DrawContours(polyMask, listOfPolygons, -1, Scalar.All(255), -1);
 
             // Calculate the histogram using the mask.
             int[] channels = { histogramSize };

@@ -3,7 +3,7 @@ using System.Text;
 using Rendario.Imaging;
 using System.Drawing;
 using Rendario.ImageProcessing.Interface.Raw;
-using Rendario.ImageProcessing.RawImageImplementation.Helpers;
+using Enums = Rendario.ImageProcessing.Interface.Raw.Enums;
 
 namespace Rendario.ImageProcessing.RawImageImplementation
 {

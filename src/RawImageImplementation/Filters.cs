@@ -232,7 +232,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
             using (var ripl = new RIPL())
             using (var taperedImage = instance.Geometric.TaperToPowerOfTwo(image, 64, TaperType.Fade, 0.0))
             using (var taperedKernel = instance.Geometric.TaperToSize(kernel, 0, taperedImage.Size, TaperType.PasteOnly, 0.0))
-            using (var imageFft = ripl.Transforms.FFT(taperedImage, FFT_Mode.None, FFT_Window.Hanning))
+            using (var imageFft = ripl.Transforms.FFT(taperedImage, FFT_Mode.None, FFT_Window.Hann))
             using (var kernelFft = ripl.Transforms.FFT(taperedKernel))
             using (var absKernelFft = ripl.Complex.Norm(kernelFft))
             {

@@ -180,7 +180,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                        true, false, CorrelateOptions.MutualCorrelation | CorrelateOptions.Center0, HogAccumulationOptions.Add))
             using (var hogPatternAndPatternTransormed = CorssCorrelateHog(pattern, patternTransformed, MatcherParams.FineBins, MatcherParams.FineBlockSize, MatcherParams.FineBlockStep,
                        true, false, CorrelateOptions.MutualCorrelation | CorrelateOptions.Center0, HogAccumulationOptions.Add))
-            using (var corrImage = Ripl.Filters.CrossCorrelate(hogCutMasterAndMaster, hogPatternAndPatternTransormed, RIPL.CorrelateOptions.Center0))
+            using (var corrImage = Ripl.Filters.CrossCorrelate(hogCutMasterAndMaster, hogPatternAndPatternTransormed, CorrelateOptions.Center0))
             {
                 Ripl.Filters.HammingWindow(corrImage, corrImage);
                 var minPos = Ripl.Statistics.MaximumPosition(corrImage);

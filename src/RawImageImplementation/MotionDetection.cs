@@ -52,7 +52,8 @@ namespace Rendario.ImageProcessing.RawImageImplementation
 
         public Rendario.Imaging.RawImage CreateDifferenceImage(Rendario.Imaging.RawImage minuend, Rendario.Imaging.RawImage subtrahend)
         {
-            throw new NotSupportedException();
+            using (var rpl = new Rendario.Imaging.RIPL())
+                return rpl.Basic.Subtract(minuend, subtrahend);
         }
 
         /// <summary>
