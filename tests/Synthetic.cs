@@ -35,5 +35,45 @@ namespace Rendario.ImageProcessing.Tests
                         pixels[y, x] = (byte)Math.Max(0, Math.Min(255, Math.Round(128 + 60 * sum[y, x])));
             return image;
         }
+    
+        /// <summary>An image whose pixel (x, y) holds value(x, y), rounded and clipped for integer encodings.</summary>
+        public static RawImage Make(int width, int height, Func<int, int, double> value, int bits = 8, RawImage.Encoding encoding = RawImage.Encoding.Uint)
+        {
+            var image = new RawImage(width, height, encoding, bits);
+            for (int y = 0; y < height; y++)
+                for (int x = 0; x < width; x++)
+                    Set(image, x, y, value(x, y));
+            return image;
+        }
+
+        public static void Set(RawImage image, int x, int y, double value)
+        {
+            double max = Math.Pow(2, image.Descriptor.Bits) - 1;
+            if (image.Descriptor.Encoding == RawImage.Encoding.Float)
+                using (var pixels = image.GetWriteAccess<float>()) pixels[y, x] = (float)value;
+            else if (image.Descriptor.Bits == 16)
+                using (var pixels = image.GetWriteAccess<ushort>()) pixels[y, x] = (ushort)Math.Max(0, Math.Min(max, Math.Round(value)));
+            else
+                using (var pixels = image.GetWriteAccess<byte>()) pixels[y, x] = (byte)Math.Max(0, Math.Min(max, Math.Round(value)));
+        }
+
+        public static double Get(RawImage image, int x, int y)
+        {
+            if (image.Descriptor.Encoding == RawImage.Encoding.Float)
+                using (var pixels = image.GetReadAccess<float>()) return pixels[y, x];
+            if (image.Descriptor.Bits == 16)
+                using (var pixels = image.GetReadAccess<ushort>()) return pixels[y, x];
+            using (var pixels = image.GetReadAccess<byte>()) return pixels[y, x];
+        }
+
+        /// <summary>The mean absolute difference of horizontal and vertical neighbours: larger for sharper images.</summary>
+        public static double Sharpness(RawImage image)
+        {
+            double sum = 0;
+            for (int y = 1; y < image.Size.Height; y++)
+                for (int x = 1; x < image.Size.Width; x++)
+                    sum += Math.Abs(Get(image, x, y) - Get(image, x - 1, y)) + Math.Abs(Get(image, x, y) - Get(image, x, y - 1));
+            return sum / (image.Size.Width * image.Size.Height);
+        }
     }
 }

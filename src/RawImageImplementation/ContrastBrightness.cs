@@ -154,6 +154,8 @@ namespace Rendario.ImageProcessing.RawImageImplementation
             double[] cummulativeFractionOfMasterHisogram = new double[numberOfGrayLevels];
 
             int[] histogramMap = new int[numberOfGrayLevels];
+            for (int level = 0; level < numberOfGrayLevels; level++)
+                histogramMap[level] = level;
 
             using (RIPL ripl = new RIPL())
             {
@@ -170,7 +172,6 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                     {
                         cummulativeFractionOfCurrentImage[i] = 0.0;
                         cummulativeFractionOfMasterHisogram[i] = 0.0;
-                        histogramMap[i] = i;
 
                         totalNumberOfPixelsInMasterHistogram += masterHistogram[i];
                     }

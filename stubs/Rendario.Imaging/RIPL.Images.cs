@@ -207,18 +207,18 @@ namespace Rendario.Imaging
                 }
             }
 
-            /// <summary>A Float image of the convolution with kernel[row, col], centred on the kernel.</summary>
+            /// <summary>A Float image of the kernel[row, col] weights applied around each pixel, centred on the kernel.</summary>
             public RawImage Convolve(RawImage image, double[,] kernel)
             {
                 int rows = kernel.GetLength(0), cols = kernel.GetLength(1);
                 using (var mat = ToFloatMat(image))
-                using (var flipped = new Mat(rows, cols, MatType.CV_64FC1))
+                using (var weights = new Mat(rows, cols, MatType.CV_64FC1))
                 using (var result = new Mat())
                 {
                     for (int r = 0; r < rows; r++)
                         for (int c = 0; c < cols; c++)
-                            flipped.Set(rows - 1 - r, cols - 1 - c, kernel[r, c]);
-                    Cv2.Filter2D(mat, result, MatType.CV_32F, flipped, new OpenCvSharp.Point(cols - 1 - cols / 2, rows - 1 - rows / 2), 0, BorderTypes.Replicate);
+                            weights.Set(r, c, kernel[r, c]);
+                    Cv2.Filter2D(mat, result, MatType.CV_32F, weights, new OpenCvSharp.Point(cols / 2, rows / 2), 0, BorderTypes.Replicate);
                     return NewImage(result, RawImage.Encoding.Float, 32);
                 }
             }
