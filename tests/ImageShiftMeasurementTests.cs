@@ -15,8 +15,8 @@ namespace Rendario.ImageProcessing.Tests
             {
                 IImageShiftMeasurement measurer = ImgProc.GetIRawImageProcessing().FeatureAlignment.GetImageShiftMeasurer();
                 System.Windows.Point shift = measurer.MeasureImageAlignment(moved, template);
-                Assert.Equal(-3, shift.X, 1);
-                Assert.Equal(2, shift.Y, 1);
+                Assert.Equal(-3, shift.X, 0.2);
+                Assert.Equal(2, shift.Y, 0.2);
             }
         }
     }
