@@ -66,7 +66,8 @@ namespace Rendario.ImageProcessing.Tests
                 Assert.Equal(100, Synthetic.Get(pasted, 10, 10));
                 Assert.Equal(110, Synthetic.Get(pasted, 0, 0));
                 Assert.Equal(0, Synthetic.Get(faded, 0, 0));
-                Assert.True(Synthetic.Get(faded, 10, 15) < 50);
+                Assert.Equal(100, Synthetic.Get(faded, 10, 15));
+                Assert.Equal(50, Synthetic.Get(faded, 8, 15), 1.0);
                 Assert.Equal(110, Synthetic.Get(faded, 20, 15));
                 Assert.Equal(119, Synthetic.Get(periodic, 9, 12));
                 Assert.Equal(100, Synthetic.Get(periodic, 30, 5));

@@ -223,33 +223,35 @@ namespace Rendario.Imaging
                 }
             }
 
-            /// <summary>image pasted at position on a background of newSize, its border faded to background over padding pixels.</summary>
+            /// <summary>
+            /// image pasted at position on a background of newSize; around it, its border values fade
+            /// to background over padding pixels.
+            /// </summary>
             public RawImage Taper(RawImage image, System.Drawing.Size newSize, System.Drawing.Point position, double background, int padding)
             {
+                int width = image.Size.Width, height = image.Size.Height;
                 using (var mat = ToFloatMat(image))
                 using (var canvas = new Mat(newSize.Height, newSize.Width, MatType.CV_32FC1, Scalar.All(background)))
                 {
-                    int width = image.Size.Width, height = image.Size.Height;
-                    for (int y = 0; y < height; y++)
+                    for (int y = 0; y < newSize.Height; y++)
                         unsafe
                         {
-                            float* row = (float*)mat.Ptr(y);
-                            for (int x = 0; x < width; x++)
+                            float* row = (float*)canvas.Ptr(y);
+                            int nearestY = System.Math.Max(0, System.Math.Min(height - 1, y - position.Y));
+                            float* source = (float*)mat.Ptr(nearestY);
+                            for (int x = 0; x < newSize.Width; x++)
                             {
-                                int edge = System.Math.Min(System.Math.Min(x, width - 1 - x), System.Math.Min(y, height - 1 - y));
-                                if (edge < padding)
+                                int nearestX = System.Math.Max(0, System.Math.Min(width - 1, x - position.X));
+                                double distance = System.Math.Sqrt(System.Math.Pow(x - position.X - nearestX, 2) + System.Math.Pow(y - position.Y - nearestY, 2));
+                                if (distance == 0)
+                                    row[x] = source[nearestX];
+                                else if (distance < padding)
                                 {
-                                    double weight = 0.5 - 0.5 * System.Math.Cos(System.Math.PI * (edge + 0.5) / padding);
-                                    row[x] = (float)(background + (row[x] - background) * weight);
+                                    double weight = 0.5 + 0.5 * System.Math.Cos(System.Math.PI * distance / padding);
+                                    row[x] = (float)(background + (source[nearestX] - background) * weight);
                                 }
                             }
                         }
-                    var area = new Rectangle(position, image.Size);
-                    area.Intersect(new Rectangle(System.Drawing.Point.Empty, newSize));
-                    if (!area.IsEmpty)
-                        using (var source = new Mat(mat, new Rect(area.X - position.X, area.Y - position.Y, area.Width, area.Height)))
-                        using (var target = new Mat(canvas, new Rect(area.X, area.Y, area.Width, area.Height)))
-                            source.CopyTo(target);
                     return NewImage(canvas, image.Descriptor.Encoding, image.Descriptor.Bits);
                 }
             }
