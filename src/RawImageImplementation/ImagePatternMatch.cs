@@ -78,6 +78,8 @@ namespace Rendario.ImageProcessing.RawImageImplementation
         public IImageMatchResults Execute()
         {
             ImageMatchResults pmr = null;
+            // Only the concrete acceptance type's own count may be read.
+            int numberToFind = Acceptance is AcceptByTotalNumberOfMatches ? Acceptance.TotalNumberOfMatches : Acceptance.MaxNumberOfMatches;
 
             // The search covers NominalRotation plus or minus half RangeOfRotation, stepping by
             // IncrementOfRotation.
@@ -106,13 +108,13 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                 }
 
                 pmr = ExecuteWithRotation(inputImage, patternImage, MatchStrategy.DeteriorationCorrection,
-                                          Acceptance.MaxNumberOfMatches, StartAngle, EndAngle,
+                                          numberToFind, StartAngle, EndAngle,
                                           IncAngle);
             }
             else
             {
                 pmr = ExecuteOne(inputImage, patternImage, MatchStrategy.DeteriorationCorrection,
-                                 Acceptance.MaxNumberOfMatches);
+                                 numberToFind);
             }
 
             return pmr;
@@ -151,9 +153,8 @@ namespace Rendario.ImageProcessing.RawImageImplementation
 
             double RadToDeg = 180.0/Math.PI;
 
-            // Any start, end or step of exactly zero skips the search and returns an empty result,
-            // so a range centered on zero angle is never searched.
-            if (Math.Abs(Start) > 0.0 && Math.Abs(End) > 0.0 && Math.Abs(Inc) > 0.0 && Math.Abs(End - Start) > 0.0)
+            // A step of exactly zero or an empty range skips the search and returns an empty result.
+            if (Math.Abs(Inc) > 0.0 && Math.Abs(End - Start) > 0.0)
             {
                 double r = Start;
                 RawImage rotImage;
@@ -210,14 +211,15 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                     // are converted from degrees below.
                     m.Rotation = new Angle(relRotation);
 
-                    // The refined match is reported as Found only when a deterioration cutout was
-                    // produced; otherwise a Failed placeholder with zero rotation is added.
+                    // The refined match is reported as Found when a deterioration cutout was
+                    // produced or none was asked for; otherwise a Failed placeholder with zero
+                    // rotation is added.
                     if (DeteriorationCorrection && m.Score <= MatchStrategy.DeteriorationThreshold)
                     {
                         MatchImage = CreateCutoutFromRotatedMatch(patternImage, inputImage, m);
                     }
 
-                    if (MatchImage != null)
+                    if (MatchImage != null || !DeteriorationCorrection)
                     {
                         imr_out.MatchImage = MatchImage;
                         imr_out.Add(m, SuccesStatus.Found);
@@ -286,8 +288,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
 
             // The cut is taken only when it lies wholly inside the test image; otherwise null is
             // returned.
-            if (rect.X - rect.Width/2 > 0 && rect.Y - rect.Height/2 > 0 &&
-                rect.X + rect.Width/2 < xMax && rect.Y + rect.Height/2 < yMax)
+            if (rect.X >= 0 && rect.Y >= 0 && rect.Right <= xMax && rect.Bottom <= yMax)
             {
                 RawImage prebuffImage = ripl.Conversions.Copy(testImage, rect);
 

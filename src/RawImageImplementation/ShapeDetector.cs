@@ -133,9 +133,8 @@ namespace Rendario.ImageProcessing.RawImageImplementation
             var area = Run(rawImg, areaThresh, roiRect, falsePositiveCheckPoint, saveDebugImages);
             if (area > 0 && mResultHull != null)
             {
-                // The centre is taken from the full image, while the hull is in ROI coordinates,
-                // so the two agree only when the ROI starts at 0,0.
-                Point centerPoint = new Point(rawImg.Size.Width / 2, rawImg.Size.Height / 2);
+                // The hull is in ROI coordinates, so the centre of the full image is taken there too.
+                Point centerPoint = new Point(rawImg.Size.Width / 2 - roiRect.X, rawImg.Size.Height / 2 - roiRect.Y);
 
                 if (mContourBitmap != null)
                 {
