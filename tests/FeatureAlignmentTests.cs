@@ -83,6 +83,20 @@ namespace Rendario.ImageProcessing.Tests
             }
         }
 
+        [Fact]
+        public void ImageMatchResultsKeepFoundOnceSet()
+        {
+            var results = new Rendario.ImageProcessing.RawImageImplementation.ImageMatchResults();
+            Assert.Equal(SuccesStatus.Failed, results.ImageMatchStatus);
+            results.Add(null, SuccesStatus.NotFound);
+            Assert.Equal(SuccesStatus.NotFound, results.ImageMatchStatus);
+            Assert.Empty(results.ResultCollection);
+            results.Add(new Match(), SuccesStatus.Found);
+            results.Add(new Match(), SuccesStatus.Failed);
+            Assert.Equal(SuccesStatus.Found, results.ImageMatchStatus);
+            Assert.Equal(2, results.ResultCollection.Count);
+        }
+
         [Theory]
         [InlineData(false, 0, 70)]
         [InlineData(true, 0, 70)]
