@@ -31,7 +31,7 @@ namespace Rendario.Imaging
                 }
             }
 
-            private static RawImage Apply(RawImage a, double value, RawImage dst, Func<Mat, MatExpr> operation)
+            private static RawImage Apply(RawImage a, RawImage dst, Func<Mat, MatExpr> operation)
             {
                 using (var ma = ToFloatMat(a))
                 using (var result = operation(ma).ToMat())
@@ -39,7 +39,7 @@ namespace Rendario.Imaging
             }
 
             /// <summary>A real scalar is added to the real part of a complex image.</summary>
-            public RawImage Add(RawImage a, double value, RawImage dst) => Apply(a, value, dst, m => m + new Scalar(value, 0));
+            public RawImage Add(RawImage a, double value, RawImage dst) => Apply(a, dst, m => m + new Scalar(value, 0));
 
             public RawImage Add(RawImage a, RawImage b, RawImage dst) => Apply(a, b, dst, (x, y, r) => Cv2.Add(x, y, r));
 
@@ -47,7 +47,7 @@ namespace Rendario.Imaging
 
             public RawImage Multiply(RawImage a, RawImage b) => Multiply(a, b, null);
 
-            public RawImage Multiply(RawImage a, double value, RawImage dst) => Apply(a, value, dst, m => m * value);
+            public RawImage Multiply(RawImage a, double value, RawImage dst) => Apply(a, dst, m => m * value);
 
             public RawImage Multiply(RawImage a, RawImage b, RawImage dst)
             {
@@ -61,7 +61,7 @@ namespace Rendario.Imaging
             /// <summary>Divides the image by the value in place.</summary>
             public RawImage Divide(RawImage image, double value) => Divide(image, value, image);
 
-            public RawImage Divide(RawImage a, double value, RawImage dst) => Apply(a, value, dst, m => m / value);
+            public RawImage Divide(RawImage a, double value, RawImage dst) => Apply(a, dst, m => m / value);
 
             public RawImage Divide(RawImage a, RawImage b, RawImage dst)
             {

@@ -259,7 +259,8 @@ namespace Rendario.Imaging
             public void Conjugate(RawImage src, RawImage dst)
             {
                 using (var mat = ToFloatMat(src))
-                using (var conjugate = mat.Mul(new Mat(mat.Size(), MatType.CV_32FC2, new Scalar(1, -1))).ToMat())
+                using (var sign = new Mat(mat.Size(), MatType.CV_32FC2, new Scalar(1, -1)))
+                using (var conjugate = mat.Mul(sign).ToMat())
                     Store(conjugate, dst);
             }
 

@@ -194,17 +194,9 @@ namespace Rendario.Imaging
                 return (byte*)image.RowPointer(row) + col * image.descriptor.StrideX;
             }
 
-            public unsafe T this[int row, int col]
-            {
-                get { return Unsafe.Read<T>(Address(row, col)); }
-                set { Unsafe.Write(Address(row, col), value); }
-            }
+            public unsafe T this[int row, int col] => Unsafe.Read<T>(Address(row, col));
 
-            public T this[Point point]
-            {
-                get { return this[point.Y, point.X]; }
-                set { this[point.Y, point.X] = value; }
-            }
+            public T this[Point point] => this[point.Y, point.X];
 
             /// <summary>The first pixel.</summary>
             public IntPtr Ptr() => image.RowPointer(0);
@@ -220,6 +212,18 @@ namespace Rendario.Imaging
         public class WriteAccessor<T> : ReadAccessor<T>
         {
             internal WriteAccessor(RawImage image) : base(image) { }
+
+            public new unsafe T this[int row, int col]
+            {
+                get { return base[row, col]; }
+                set { Unsafe.Write(Address(row, col), value); }
+            }
+
+            public new T this[Point point]
+            {
+                get { return base[point]; }
+                set { this[point.Y, point.X] = value; }
+            }
 
             /// <summary>Nothing to refresh: the memory is local.</summary>
             public void Invalidate() { }
