@@ -14,17 +14,19 @@ namespace Rendario.ImageProcessing.Tests
         [Theory]
         [InlineData(8)]
         [InlineData(16)]
-        public void StretchHistogramSpreadsANarrowRangeOverTheGrayLevels(int bits)
+        public void StretchHistogramMapsTheTailLevelsOntoTheGivenGrayLevels(int bits)
         {
             double unit = bits == 8 ? 1 : 257;
-            using (RawImage image = Synthetic.Make(51, 20, (x, y) => (100 + x) * unit, bits))
-            using (RawImage stretched = ContrastBrightness.StretchHistogram(image, 0.01, 0.99, 0, 255))
+            using (RawImage image = Synthetic.Make(100, 10, (x, y) => 100 + x, bits))
+            using (RawImage stretched = ContrastBrightness.StretchHistogram(image, 0.05, 0.95, 20 * unit, 230 * unit))
             {
-                double top = bits == 8 ? 255 : 65535;
-                Assert.Equal(top, Synthetic.Get(stretched, 50, 0));
-                Assert.True(Synthetic.Get(stretched, 0, 0) < 0.05 * top);
-                Assert.InRange(Synthetic.Get(stretched, 25, 0), 0.45 * top, 0.6 * top);
-                Assert.Equal(100 * unit, Synthetic.Get(image, 0, 0));
+                // 5 % of the pixels lie below 103 and 5 % above 194.
+                Assert.Equal(20 * unit, Synthetic.Get(stretched, 0, 0));
+                Assert.Equal(20 * unit, Synthetic.Get(stretched, 3, 0));
+                Assert.Equal((20 + 210 * 47 / 91.0) * unit, Synthetic.Get(stretched, 50, 0), 0.5 * unit);
+                Assert.Equal(230 * unit, Synthetic.Get(stretched, 94, 0));
+                Assert.Equal(230 * unit, Synthetic.Get(stretched, 99, 0));
+                Assert.Equal(100, Synthetic.Get(image, 0, 0));
             }
         }
 
@@ -56,6 +58,34 @@ namespace Rendario.ImageProcessing.Tests
         }
 
         [Fact]
+        public void MapHistogramSendsEachLevelToTheLowestMasterLevelReachingItsFraction()
+        {
+            var master = new int[256];
+            master[100] = master[120] = master[200] = master[250] = 4;
+            using (RawImage bands = Synthetic.Make(4, 4, (x, y) => x))
+            {
+                int[] map = ContrastBrightness.MapHistogram(bands, master);
+                Assert.Equal(new[] { 100, 120, 200, 250 }, map.Take(4));
+                for (int level = 1; level < 256; level++)
+                    Assert.True(map[level] >= map[level - 1]);
+            }
+            master = new int[256];
+            master[100] = master[200] = 8;
+            using (RawImage quarterAndRest = Synthetic.Make(4, 4, (x, y) => x == 0 ? 10 : 11))
+            {
+                int[] map = ContrastBrightness.MapHistogram(quarterAndRest, master);
+                Assert.Equal(100, map[10]);
+                Assert.Equal(200, map[11]);
+            }
+            // Thirds against sevenths: the sums round, and the top level still meets the master's.
+            master = new int[256];
+            for (int i = 0; i < 7; i++)
+                master[100 + 10 * i] = 5;
+            using (RawImage thirds = Synthetic.Make(3, 5, (x, y) => x))
+                Assert.Equal(new[] { 120, 140, 160 }, ContrastBrightness.MapHistogram(thirds, master).Take(3));
+        }
+
+        [Fact]
         public void MapHistogramOfAnotherLengthLeavesTheImageUnchanged()
         {
             using (RawImage image = Synthetic.Make(64, 64, (x, y) => 3 * x))
@@ -71,14 +101,16 @@ namespace Rendario.ImageProcessing.Tests
         [Fact]
         public void NormalizeMinMaxStretchesTheLimitsOntoTheFullRange()
         {
-            using (RawImage ramp = Synthetic.Make(256, 4, (x, y) => x))
-            using (RawImage normalized = ContrastBrightness.NormalizeMinMax(ramp, 64, 192, 255))
+            using (RawImage ramp = Synthetic.Make(141, 4, (x, y) => 30 + x))
+            using (RawImage normalized = ContrastBrightness.NormalizeMinMax(ramp, 50, 150, 255))
             {
-                Assert.Equal(0, Synthetic.Get(normalized, 64, 0), 0);
-                Assert.Equal(128, Synthetic.Get(normalized, 128, 0), 0);
-                Assert.Equal(255, Synthetic.Get(normalized, 192, 0), 0);
-                Assert.Equal(0, Synthetic.Get(normalized, 10, 0));
-                Assert.Equal(255, Synthetic.Get(normalized, 250, 0));
+                Assert.Equal(0, Synthetic.Get(normalized, 20, 0));
+                Assert.Equal(64, Synthetic.Get(normalized, 45, 0));
+                Assert.Equal(128, Synthetic.Get(normalized, 70, 0));
+                Assert.Equal(191, Synthetic.Get(normalized, 95, 0));
+                Assert.Equal(255, Synthetic.Get(normalized, 120, 0));
+                Assert.Equal(0, Synthetic.Get(normalized, 0, 0));
+                Assert.Equal(255, Synthetic.Get(normalized, 140, 0));
             }
         }
 

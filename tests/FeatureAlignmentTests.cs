@@ -76,6 +76,8 @@ namespace Rendario.ImageProcessing.Tests
 
                 IImageMatchResults all = Matcher(master, pattern, new AcceptByThreshold { Threshold = 0.9, MaxNumberOfMatches = 3 }).Execute();
                 Assert.Equal(SuccesStatus.Found, all.ImageMatchStatus);
+                // Exact copies score 1, which the default deterioration threshold still cuts out.
+                Assert.Equal(1.0, ripl.Statistics.QualityOfMatch(pattern, all.MatchImage), 1e-9);
 
                 IImageMatchResults byNumber = Matcher(master, pattern, new AcceptByTotalNumberOfMatches { TotalNumberOfMatches = 3 }).Execute();
                 Assert.Equal(SuccesStatus.Found, byNumber.ImageMatchStatus);

@@ -134,6 +134,14 @@ namespace Rendario.ImageProcessing.Tests
                 Assert.Equal(new PointF(10, 12), peaks[2].Position);
                 Assert.Equal(1.0, peaks[0].Value, 1e-3);
             }
+            // Without a peak size, the flood fill alone erases the first hill.
+            using (RawImage image = Synthetic.Make(50, 40, (x, y) =>
+                10 * Math.Exp(-(Math.Pow(x - 15, 2) + Math.Pow(y - 20, 2)) / 18.0) + 6 * Math.Exp(-(Math.Pow(x - 36, 2) + Math.Pow(y - 10, 2)) / 18.0), 32, RawImage.Encoding.Float))
+            {
+                List<Peak> peaks = Processing.Statistics.FindPeaks(image, 2, Size.Empty);
+                Assert.Equal(new PointF(15, 20), peaks[0].Position);
+                Assert.Equal(new PointF(36, 10), peaks[1].Position);
+            }
         }
 
         [Fact]

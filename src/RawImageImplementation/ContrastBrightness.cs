@@ -73,19 +73,19 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                                     {
                                         for (int j = 0; j < imWidth; j++)
                                         {
-                                            // Values below the new bottom are clamped to 0. Values
-                                            // at or past the range are clamped to the maximum gray
-                                            // level.
+                                            // Values below the new bottom are clamped to
+                                            // BottomGrayLevel. Values at or past the range are
+                                            // clamped to TopGrayLevel.
                                             double newColour = imgPtr[j + i * stride] - newBottomGrayLevel;
                                             if (newColour < 0.0)
-                                                imgPtr[j + i * stride] = 0;
+                                                imgPtr[j + i * stride] = (byte)BottomGrayLevel;
                                             else
                                             {
                                                 newColour /= oldRange;
                                                 if (newColour > 1.0 - rounding)
-                                                    imgPtr[j + i * stride] = maxGrayLevel;
+                                                    imgPtr[j + i * stride] = (byte)TopGrayLevel;
                                                 else
-                                                    imgPtr[j + i * stride] = (byte)(newColour * maxGrayLevel + 0.5);
+                                                    imgPtr[j + i * stride] = (byte)(BottomGrayLevel + newColour * (TopGrayLevel - BottomGrayLevel) + 0.5);
                                             }
                                         }
                                     }
@@ -115,14 +115,14 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                                         {
                                             double newColour = imgPtr[j + i * stride] - newBottomGrayLevel;
                                             if (newColour < 0.0)
-                                                imgPtr[j + i * stride] = 0;
+                                                imgPtr[j + i * stride] = (ushort)BottomGrayLevel;
                                             else
                                             {
                                                 newColour /= oldRange;
                                                 if (newColour > 1.0 - rounding)
-                                                    imgPtr[j + i * stride] = maxGrayLevel;
+                                                    imgPtr[j + i * stride] = (ushort)TopGrayLevel;
                                                 else
-                                                    imgPtr[j + i * stride] = (ushort)(newColour * maxGrayLevel + 0.5);
+                                                    imgPtr[j + i * stride] = (ushort)(BottomGrayLevel + newColour * (TopGrayLevel - BottomGrayLevel) + 0.5);
                                             }
                                         }
                                     }
@@ -188,18 +188,17 @@ namespace Rendario.ImageProcessing.RawImageImplementation
 
                     //Find the map
                     int currentGrayLevel = 0; int masterGrayLevel = 0;
-                    while (masterGrayLevel < numberOfGrayLevels)
+                    while (currentGrayLevel < numberOfGrayLevels)
                     {
-                        // Each current level advances until its cumulative fraction reaches the
-                        // master's. It then maps to that master level. Because both indices only
+                        // Each current level maps to the lowest master level whose cumulative
+                        // fraction reaches its own, allowing for the rounding of the sums (so that
+                        // the top level does not run past the master's). Because both indices only
                         // rise, the map never decreases.
-                        while (cummulativeFractionOfCurrentImage[currentGrayLevel] < cummulativeFractionOfMasterHisogram[masterGrayLevel] && currentGrayLevel < numberOfGrayLevels - 1)
-                        {
-                            currentGrayLevel++;
-                            histogramMap[currentGrayLevel] = masterGrayLevel;
-                        }
+                        while (cummulativeFractionOfMasterHisogram[masterGrayLevel] < cummulativeFractionOfCurrentImage[currentGrayLevel] - 1e-9 && masterGrayLevel < numberOfGrayLevels - 1)
+                            masterGrayLevel++;
 
-                        masterGrayLevel++;
+                        histogramMap[currentGrayLevel] = masterGrayLevel;
+                        currentGrayLevel++;
                     }
 
 
@@ -326,11 +325,14 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                 upperLimit = (int)maxImageBitShade;
             }
 
-            // Now to other calculations as preparation for OpenCV normalization later ...
-            double minimumNewValue = -maxImageBitShade * lowerLimit / (upperLimit - lowerLimit);
-            double maximumNewValue = maxImageBitShade * ((maxImageBitShade - lowerLimit) / (upperLimit - lowerLimit));
-
-            Cv2.Normalize(m, m, minimumNewValue, maximumNewValue, NormTypes.MinMax);
+            // The linear map sends lowerLimit to 0 and upperLimit to maxImageBitShade; values past
+            // the limits saturate. It is worked in double, so that a value halfway between two
+            // shades rounds as it should.
+            using (Mat shades = new Mat())
+            {
+                m.ConvertTo(shades, MatType.CV_64F, maxImageBitShade, -lowerLimit * maxImageBitShade);
+                shades.ConvertTo(m, m.Type(), 1.0 / (upperLimit - lowerLimit));
+            }
 
             RawImage resultImg = RawImageConverter.ToRawImage(m);
 

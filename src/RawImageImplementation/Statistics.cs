@@ -210,6 +210,9 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                 // this value.
                 minValue = Convert.ToSingle(riplWrapper.Statistics.Minimum(corrImage));
             }
+            // The fill compares each neighbour with the value its pixel had before it was erased.
+            using (RawImage beforeErasing = corrImage.Clone(RawImage.Access.Read))
+            using (RawImage.ReadAccessor<float> beforeErasingAcc = beforeErasing.GetReadAccess<float>())
             using (RawImage.WriteAccessor<float> corrWriteAcc = corrImage.GetWriteAccess<float>())
             {
                 // 8 neighborhood search - Replace all surrounding pixels that are above a threshold as well
@@ -232,7 +235,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                 while (queue.Count > 0)
                 {
                     Point pt = queue.Dequeue();
-                    float maxVal = corrWriteAcc[pt] * 1.01f;
+                    float maxVal = beforeErasingAcc[pt] * 1.01f;
 
                     Point newpt = new Point(pt.X - 1, pt.Y);
 

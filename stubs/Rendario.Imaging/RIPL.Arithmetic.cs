@@ -258,7 +258,8 @@ namespace Rendario.Imaging
                         return 0;
                     Cv2.Multiply(ma, mb, product);
                     double covariance = Cv2.Mean(product).Val0 - meanA.Val0 * meanB.Val0;
-                    return covariance / (deviationA.Val0 * deviationB.Val0);
+                    // Rounding can carry an exact copy just past 1.
+                    return System.Math.Max(-1, System.Math.Min(1, covariance / (deviationA.Val0 * deviationB.Val0)));
                 }
             }
         }
