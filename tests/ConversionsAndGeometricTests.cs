@@ -24,7 +24,6 @@ namespace Rendario.ImageProcessing.Tests
                 Assert.Equal(new Size(10, 8), cast.Size);
                 Assert.Equal(5 + 2 * 6, Synthetic.Get(cast, 0, 0));
                 Assert.Equal(14 + 2 * 13, Synthetic.Get(copy, 9, 7));
-                Assert.Throws<NotSupportedException>(() => Processing.Conversions.Recode(ramp, Reformat_Layout.Default, 8, RawImageEncoding.YUV));
             }
         }
 

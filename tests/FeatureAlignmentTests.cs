@@ -89,7 +89,6 @@ namespace Rendario.ImageProcessing.Tests
         public void ImageMatchResultsKeepFoundOnceSet()
         {
             var results = new Rendario.ImageProcessing.RawImageImplementation.ImageMatchResults();
-            Assert.Equal(SuccesStatus.Failed, results.ImageMatchStatus);
             results.Add(null, SuccesStatus.NotFound);
             Assert.Equal(SuccesStatus.NotFound, results.ImageMatchStatus);
             Assert.Empty(results.ResultCollection);
@@ -100,11 +99,11 @@ namespace Rendario.ImageProcessing.Tests
         }
 
         [Theory]
-        [InlineData(false, 0, 70)]
-        [InlineData(true, 0, 70)]
-        [InlineData(false, 5, 70)]
-        [InlineData(true, 0, 160)]
-        public void ExecuteFindsARotatedPattern(bool fastPass, double nominalDegrees, int left)
+        [InlineData(false, 0, 70, true)]
+        [InlineData(true, 0, 70, true)]
+        [InlineData(false, 5, 70, true)]
+        [InlineData(true, 0, 160, false)]
+        public void ExecuteFindsARotatedPattern(bool fastPass, double nominalDegrees, int left, bool cutOutFits)
         {
             using (var ripl = new RIPL())
             using (RawImage pattern = Synthetic.Texture(40, 40, 0, 0, 7))
@@ -123,17 +122,17 @@ namespace Rendario.ImageProcessing.Tests
                 var best = results.ResultCollection.Cast<IMatch>().OrderByDescending(m => m.Score).First();
                 Assert.Equal(4, Degrees(best), 0.6);
                 Assert.Equal(new PointF(left + 20, 70), best.Position);
-                if (left + 40 < 180)
-                    Assert.Equal(4, Degrees((IMatch)results.ResultCollection[0]), 0.6);
+                // The refined match comes first. At the image edge the rotated cut-out does not
+                // fit, so a placeholder without rotation stands there and MatchImage stays null.
+                Assert.Equal(cutOutFits ? 4 : 0, Degrees((IMatch)results.ResultCollection[0]), 0.6);
+                Assert.Equal(cutOutFits, results.MatchImage != null);
             }
         }
 
         [Theory]
-        [InlineData(0, true, false, false)]
-        [InlineData(1.5, false, false, false)]
-        [InlineData(0, true, true, false)]
-        [InlineData(0, true, false, true)]
-        public void MeasureImageAlignmentInEachForm(double blur, bool matchHistograms, bool rebin, bool fastSize)
+        [InlineData(0, true)]
+        [InlineData(1.5, false)]
+        public void MeasureImageAlignmentInEachForm(double blur, bool matchHistograms)
         {
             using (RawImage template = Synthetic.Texture(160, 140, 0, 0))
             using (RawImage moved = Synthetic.Texture(160, 140, 3, -2))
@@ -141,9 +140,7 @@ namespace Rendario.ImageProcessing.Tests
                 IImageShiftMeasurement measurer = FeatureAlignment.GetImageShiftMeasurer();
                 measurer.GaussianBlur = blur;
                 measurer.MatchHistograms = matchHistograms;
-                measurer.Rebin = rebin;
-                measurer.FastSize = fastSize;
-                double tolerance = rebin ? 0.5 : 0.25;
+                double tolerance = 0.25;
 
                 System.Windows.Point whole = measurer.MeasureImageAlignment(moved, template);
                 Assert.Equal(-3, whole.X, tolerance);

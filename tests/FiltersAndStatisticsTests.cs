@@ -32,7 +32,6 @@ namespace Rendario.ImageProcessing.Tests
             using (RawImage texture = Synthetic.Texture(160, 160, 0, 0))
             using (RawImage blurredInX = Blurred(texture, 3, 0.5))
             using (RawImage blurredInY = Blurred(texture, 0.5, 3))
-            using (RawImage sharp = Synthetic.Texture(128, 128, 0, 0))
             using (RawImage filterX = calibrations.CreateSectorFilter(128, new Angle(0)))
             using (RawImage filterY = calibrations.CreateSectorFilter(128, new Angle(Math.PI / 4)))
             {
@@ -45,8 +44,15 @@ namespace Rendario.ImageProcessing.Tests
                 Assert.Equal(xy.X, -yx.X, 1e-6);
                 using (RawImage cutX = Processing.Conversions.Copy(blurredInX, roi))
                 using (RawImage cutY = Processing.Conversions.Copy(blurredInY, roi))
-                    Assert.Equal(xy.X, calibrations.StigmationCriterion(cutX, cutY, filterX, filterY).X, 1e-6);
-                Assert.Equal(0, calibrations.StigmationCriterion(sharp, sharp, filterX, null).X, 1e-9);
+                {
+                    System.Windows.Point both = calibrations.StigmationCriterion(cutX, cutY, filterX, filterY);
+                    Assert.Equal(xy.X, both.X, 1e-6);
+                    // An axis without a filter stays 0; the other keeps its value.
+                    System.Windows.Point yOnly = calibrations.StigmationCriterion(cutX, cutY, null, filterY);
+                    Assert.Equal(0, yOnly.X);
+                    Assert.NotEqual(0, both.Y);
+                    Assert.Equal(both.Y, yOnly.Y, 1e-9);
+                }
             }
         }
 

@@ -22,12 +22,19 @@ namespace Rendario.ImageProcessing.Tests
             ISampleOnProbeDetection detection = Processing.SampleOnProbeDetection;
             using (RawImage ring = Ring(100, 100))
             {
-                double area = detection.Run(ring, 500, new Rectangle(0, 0, 200, 200), new Point(0, 0), true);
+                var roi = new Rectangle(10, 20, 180, 170);
+                double area = detection.Run(ring, 500, roi, new Point(0, 0), true);
                 Assert.InRange(area, Math.PI * 33 * 33, Math.PI * 45 * 45);
-                Assert.Equal(new Size(200, 200), detection.SourceBitmap.Size);
-                Assert.NotNull(detection.ThresholdBitmap);
-                Assert.NotNull(detection.DilationBitmap);
-                Assert.NotNull(detection.ContourBitmap);
+                Assert.Equal(roi.Size, detection.SourceBitmap.Size);
+                Assert.Equal(roi.Size, detection.ThresholdBitmap.Size);
+                Assert.Equal(roi.Size, detection.DilationBitmap.Size);
+                Assert.Equal(roi.Size, detection.ContourBitmap.Size);
+                // Without saveDebugImages only the contour drawing is kept.
+                Assert.Equal(area, detection.Run(ring, 500, roi, new Point(0, 0)));
+                Assert.Null(detection.SourceBitmap);
+                Assert.Null(detection.ThresholdBitmap);
+                Assert.Null(detection.DilationBitmap);
+                Assert.Equal(roi.Size, detection.ContourBitmap.Size);
                 // A check point inside the hull marks it as a false positive.
                 Assert.Equal(0, Processing.ShapeDetector.Run(ring, 500, new Rectangle(0, 0, 200, 200), new Point(100, 100)));
                 Assert.Equal(0, Processing.ShapeDetector.Run(ring, 1e6, new Rectangle(0, 0, 200, 200), new Point(0, 0)));
