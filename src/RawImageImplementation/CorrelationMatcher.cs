@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Drawing;
-using System.Linq;
 using Rendario.ImageProcessing.Interface;
 using Rendario.ImageProcessing.Interface.Raw;
 using Rendario.ImageProcessing.Interface.Raw.DataTypes;
@@ -21,8 +20,12 @@ namespace Rendario.ImageProcessing.RawImageImplementation
         {
             var instance = new RawImageImplementation();
             bool byThreshold = acceptance is AcceptByThreshold;
+            int numberOfPeaks;
             // One peak more than may be accepted tells whether too many pass the threshold.
-            int numberOfPeaks = byThreshold ? acceptance.MaxNumberOfMatches + 1 : acceptance.TotalNumberOfMatches;
+            if (byThreshold)
+                numberOfPeaks = acceptance.MaxNumberOfMatches + 1;
+            else
+                numberOfPeaks = acceptance.TotalNumberOfMatches;
 
             using (RIPL ripl = new RIPL())
             {
@@ -38,28 +41,50 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                     // A peak whose cut leaves the master is passed over.
                     if (!masterRect.Contains(cut))
                         continue;
+                    Match match;
                     using (RawImage masterCut = ripl.Conversions.Copy(originalMasterImage, cut))
-                        matches.Add(new Match { Position = peak.Position, Score = ripl.Statistics.QualityOfMatch(originalFiducialImage, masterCut), CorrelationImage = correlationImage });
+                        match = new Match { Position = peak.Position, Score = ripl.Statistics.QualityOfMatch(originalFiducialImage, masterCut), CorrelationImage = correlationImage };
+                    // The matches are kept in order of falling score.
+                    int place = 0;
+                    while (place < matches.Count && matches[place].Score >= match.Score)
+                        place++;
+                    matches.Insert(place, match);
                 }
-                matches = matches.OrderByDescending(m => m.Score).ToList();
 
                 SuccesStatus status;
+                int numberToAdd = matches.Count;
                 if (byThreshold)
                 {
-                    matches = matches.Where(m => m.Score >= acceptance.Threshold).ToList();
-                    status = matches.Count == 0 ? SuccesStatus.NotFound : matches.Count > acceptance.MaxNumberOfMatches ? SuccesStatus.TooManyFound : SuccesStatus.Found;
-                    matches = matches.Take(acceptance.MaxNumberOfMatches).ToList();
+                    // The matches that pass the threshold come first.
+                    int numberPassed = 0;
+                    while (numberPassed < matches.Count && matches[numberPassed].Score >= acceptance.Threshold)
+                        numberPassed++;
+
+                    if (numberPassed == 0)
+                        status = SuccesStatus.NotFound;
+                    else if (numberPassed > acceptance.MaxNumberOfMatches)
+                        status = SuccesStatus.TooManyFound;
+                    else
+                        status = SuccesStatus.Found;
+
+                    numberToAdd = numberPassed;
+                    if (numberToAdd > acceptance.MaxNumberOfMatches)
+                        numberToAdd = acceptance.MaxNumberOfMatches;
+                }
+                else if (matches.Count == 0)
+                {
+                    status = SuccesStatus.NotFound;
                 }
                 else
                 {
-                    status = matches.Count == 0 ? SuccesStatus.NotFound : SuccesStatus.Found;
+                    status = SuccesStatus.Found;
                 }
 
                 // Add keeps Found once it is set, so the status is settled before adding.
-                if (matches.Count == 0)
+                if (numberToAdd == 0)
                     matchResults.Add(null, status);
-                foreach (Match match in matches)
-                    matchResults.Add(match, status);
+                for (int i = 0; i < numberToAdd; i++)
+                    matchResults.Add(matches[i], status);
             }
         }
     }

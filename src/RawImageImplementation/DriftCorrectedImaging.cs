@@ -1,4 +1,3 @@
-using System;
 using System.Drawing;
 using Rendario.ImageProcessing.Interface.Raw;
 using Rendario.Imaging;
@@ -11,10 +10,10 @@ namespace Rendario.ImageProcessing.RawImageImplementation
     /// </summary>
     class DriftCorrectedImaging : IDriftCorrectedImaging
     {
-        private readonly RawImage firstImage;
-        private readonly RawImage dcImage;
-        private readonly Rectangle reducedArea;
-        private readonly uint totalNumberOfFrames;
+        private RawImage firstImage;
+        private RawImage dcImage;
+        private Rectangle reducedArea;
+        private uint totalNumberOfFrames;
         private uint numberOfFrames;
 
         public DriftCorrectedImaging(RawImage firstImage) : this(firstImage, Rectangle.Empty)
@@ -43,12 +42,16 @@ namespace Rendario.ImageProcessing.RawImageImplementation
         public void AddImage(RawImage image)
         {
             IImageShiftMeasurement measurer = new RawImageImplementation().FeatureAlignment.GetImageShiftMeasurer();
-            System.Windows.Point shift = reducedArea.IsEmpty
-                ? measurer.MeasureImageAlignment(image, firstImage)
-                : measurer.MeasureImageAlignment(image, firstImage, reducedArea);
+            System.Windows.Point shift;
+            if (reducedArea.IsEmpty)
+                shift = measurer.MeasureImageAlignment(image, firstImage);
+            else
+                shift = measurer.MeasureImageAlignment(image, firstImage, reducedArea);
 
             numberOfFrames++;
-            uint n = totalNumberOfFrames > 0 ? Math.Min(numberOfFrames, totalNumberOfFrames) : numberOfFrames;
+            uint n = numberOfFrames;
+            if (totalNumberOfFrames > 0 && n > totalNumberOfFrames)
+                n = totalNumberOfFrames;
             double beta = 1.0 / n;
             using (RIPL ripl = new RIPL())
             using (RawImage frame = ripl.Conversions.Recode(image, 32, RawImage.Encoding.Float))

@@ -1,4 +1,4 @@
-using System;
+using System.Drawing;
 using Rendario.Common.Imaging.Interfaces;
 using Rendario.Common.Quantities;
 using Rendario.ImageProcessing.Interface.Raw;
@@ -19,11 +19,11 @@ namespace Rendario.ImageProcessing.RawImageImplementation
             using (RawImage autocorrelation = ripl.Filters.CrossCorrelate(image.Image, image.Image, CorrelateOptions.MutualCorrelation | CorrelateOptions.Center0))
             using (RawImage.ReadAccessor<float> values = autocorrelation.GetReadAccess<float>())
             {
-                int width = autocorrelation.Size.Width, height = autocorrelation.Size.Height;
-                int cx = width / 2, cy = height / 2;
-                double halfMaximum = values[cy, cx] / 2.0;
-                double widthX = HalfWidth(x => values[cy, x], cx, 1, width, halfMaximum) + HalfWidth(x => values[cy, x], cx, -1, width, halfMaximum);
-                double widthY = HalfWidth(y => values[y, cx], cy, 1, height, halfMaximum) + HalfWidth(y => values[y, cx], cy, -1, height, halfMaximum);
+                Size size = autocorrelation.Size;
+                Point centre = new Point(size.Width / 2, size.Height / 2);
+                double halfMaximum = values[centre.Y, centre.X] / 2.0;
+                double widthX = HalfWidth(values, centre, new Size(1, 0), size, halfMaximum) + HalfWidth(values, centre, new Size(-1, 0), size, halfMaximum);
+                double widthY = HalfWidth(values, centre, new Size(0, 1), size, halfMaximum) + HalfWidth(values, centre, new Size(0, -1), size, halfMaximum);
                 return (widthX + widthY) / 2.0;
             }
         }
@@ -34,21 +34,28 @@ namespace Rendario.ImageProcessing.RawImageImplementation
         }
 
         /// <summary>
-        /// The distance from the centre, stepping by direction, at which the values fall below half
+        /// The distance from the centre, taking the given step, at which the values fall below half
         /// the maximum, interpolated between the two pixels around it.
         /// </summary>
-        private static double HalfWidth(Func<int, float> value, int centre, int direction, int length, double halfMaximum)
+        private static double HalfWidth(RawImage.ReadAccessor<float> values, Point centre, Size step, Size size, double halfMaximum)
         {
-            for (int distance = 1; centre + distance * direction >= 0 && centre + distance * direction < length; distance++)
+            int distance = 1;
+            int x = centre.X + step.Width;
+            int y = centre.Y + step.Height;
+            while (x >= 0 && x < size.Width && y >= 0 && y < size.Height)
             {
-                double current = value(centre + distance * direction);
+                double current = values[y, x];
                 if (current < halfMaximum)
                 {
-                    double previous = value(centre + (distance - 1) * direction);
+                    double previous = values[y - step.Height, x - step.Width];
                     return distance - 1 + (previous - halfMaximum) / (previous - current);
                 }
+                distance++;
+                x += step.Width;
+                y += step.Height;
             }
-            return direction > 0 ? length - 1 - centre : centre;
+            // The values stay above half the maximum up to the border.
+            return distance - 1;
         }
     }
 }

@@ -19,12 +19,9 @@ namespace Rendario.Common.Quantities
         public Angle(double value) { this.value = value; }
 
         public static explicit operator Quantity(Angle angle) => new Quantity(angle.value);
-        public static explicit operator double(Angle angle) => angle.value;
         public static Angle operator /(Angle angle, double divisor) => new Angle(angle.value / divisor);
         public static Angle operator *(double factor, Angle angle) => new Angle(factor * angle.value);
         public static Angle operator -(Angle angle) => new Angle(-angle.value);
-
-        public override string ToString() => value + " rad";
     }
 
     /// <summary>A length in metres.</summary>
@@ -34,10 +31,7 @@ namespace Rendario.Common.Quantities
 
         public Length(double value) { this.value = value; }
 
-        public static explicit operator Quantity(Length length) => new Quantity(length.value);
         public static explicit operator double(Length length) => length.value;
-
-        public override string ToString() => value + " m";
     }
 
     public enum PercentType { Factor, Percent }

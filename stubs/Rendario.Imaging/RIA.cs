@@ -1,6 +1,7 @@
 // Stand-in for the imaging core's alignment library RIA (Rendario.Imaging), which no registry serves:
-// a shift measurer by phase correlation (OpenCvSharp's PhaseCorrelate) with only the members that
-// ImageShiftMeasurer calls.
+// a shift measurer with only the members that ImageShiftMeasurer calls. It does its own phase
+// correlation (OpenCvSharp's DFT of the windowed areas, the whitened cross-power spectrum, its
+// peak refined by a parabola on each axis).
 using System;
 using System.Drawing;
 using OpenCvSharp;
