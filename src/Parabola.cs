@@ -106,18 +106,23 @@ internal class Parabola
                 this.C = (Syxe2 * C13 + Syxe * C23 + Sy * C33) / Sm;  //calculate C
                 bValid = true;
                 //correlation coefficient.
+                // Points left out of the fit are left out of R2 as well.
                 double sum = 0, sumofsquare = 0, sumresid = 0; int n = Points.Length; double temp = 0;
                 for (i = 0; i < n; i++)
                 {
-                    sumofsquare += Points[i].Y;
+                    if (!bIgnore00 || Math.Abs(Points[i].X) > epsilon || Math.Abs(Points[i].Y) > epsilon)
+                        sumofsquare += Points[i].Y;
                 }
                 // Despite its name, sumofsquare now holds the mean of Y.
-                sumofsquare = sumofsquare / (double)n;
+                sumofsquare = sumofsquare / N;
                 for (i = 0; i < n; i++)
                 {
-                    sum += ((Points[i].Y - sumofsquare) * (Points[i].Y - sumofsquare));
-                    GetY(Points[i].X, ref temp);
-                    sumresid += ((Points[i].Y - temp) * (Points[i].Y - temp));
+                    if (!bIgnore00 || Math.Abs(Points[i].X) > epsilon || Math.Abs(Points[i].Y) > epsilon)
+                    {
+                        sum += ((Points[i].Y - sumofsquare) * (Points[i].Y - sumofsquare));
+                        GetY(Points[i].X, ref temp);
+                        sumresid += ((Points[i].Y - temp) * (Points[i].Y - temp));
+                    }
                 }
                 if (Math.Abs(sum) > epsilon)  //if there is any data range in the Y-Axis
                 {
@@ -127,9 +132,9 @@ internal class Parabola
                 }
                 else
                 {   //no data range in the Y-Axis, then return a perfect fit for exactly three points
-                    // When all Y values are equal, R2 is left at 0 unless there are exactly three
-                    // points.
-                    if (Points.Length == 3)
+                    // When all Y values are equal, R2 is left at 0 unless exactly three points
+                    // were fitted.
+                    if (count == 3)
                     {
                         R2 = 1.0;
                     }

@@ -28,6 +28,10 @@ namespace Rendario.ImageProcessing.Tests
                 Assert.Equal(230 * unit, Synthetic.Get(stretched, 99, 0));
                 Assert.Equal(100, Synthetic.Get(image, 0, 0));
             }
+            // A single level leaves no range to stretch: the image stays as it is.
+            using (RawImage uniform = Synthetic.Make(10, 10, (x, y) => 100 * unit, bits))
+            using (RawImage unchanged = ContrastBrightness.StretchHistogram(uniform, 0.01, 0.99, 0, 255 * unit))
+                Assert.Equal(100 * unit, Synthetic.Get(unchanged, 5, 5));
         }
 
         [Fact]
@@ -83,6 +87,9 @@ namespace Rendario.ImageProcessing.Tests
                 master[100 + 10 * i] = 5;
             using (RawImage thirds = Synthetic.Make(3, 5, (x, y) => x))
                 Assert.Equal(new[] { 120, 140, 160 }, ContrastBrightness.MapHistogram(thirds, master).Take(3));
+            // One level against a uniform master: all of the image lies at or below it.
+            using (RawImage single = Synthetic.Make(4, 4, (x, y) => 100))
+                Assert.Equal(255, ContrastBrightness.MapHistogram(single, Enumerable.Repeat(1, 256).ToArray())[100]);
         }
 
         [Fact]

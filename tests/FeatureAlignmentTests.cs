@@ -99,11 +99,12 @@ namespace Rendario.ImageProcessing.Tests
         }
 
         [Theory]
-        [InlineData(false, 0, 70, true)]
-        [InlineData(true, 0, 70, true)]
-        [InlineData(false, 5, 70, true)]
-        [InlineData(true, 0, 160, false)]
-        public void ExecuteFindsARotatedPattern(bool fastPass, double nominalDegrees, int left, bool cutOutFits)
+        [InlineData(false, 0, 70, 1.0, true, true)]
+        [InlineData(true, 0, 70, 1.0, true, true)]
+        [InlineData(false, 5, 70, 1.0, true, true)]
+        [InlineData(true, 0, 160, 1.0, false, false)]
+        [InlineData(false, 0, 160, 0.0, true, false)]
+        public void ExecuteFindsARotatedPattern(bool fastPass, double nominalDegrees, int left, double deteriorationThreshold, bool refinedFirst, bool cutOut)
         {
             using (var ripl = new RIPL())
             using (RawImage pattern = Synthetic.Texture(40, 40, 0, 0, 7))
@@ -115,6 +116,7 @@ namespace Rendario.ImageProcessing.Tests
                 matcher.MatchStrategy.EnableRotationCorrection = true;
                 matcher.MatchStrategy.EnableFastRotationCorrection = fastPass;
                 matcher.MatchStrategy.NominalRotation = nominalDegrees * Math.PI / 180;
+                matcher.MatchStrategy.DeteriorationThreshold = deteriorationThreshold;
 
                 IImageMatchResults results = matcher.Execute();
 
@@ -123,9 +125,10 @@ namespace Rendario.ImageProcessing.Tests
                 Assert.Equal(4, Degrees(best), 0.6);
                 Assert.Equal(new PointF(left + 20, 70), best.Position);
                 // The refined match comes first. At the image edge the rotated cut-out does not
-                // fit, so a placeholder without rotation stands there and MatchImage stays null.
-                Assert.Equal(cutOutFits ? 4 : 0, Degrees((IMatch)results.ResultCollection[0]), 0.6);
-                Assert.Equal(cutOutFits, results.MatchImage != null);
+                // fit, so a placeholder without rotation stands there and MatchImage stays null;
+                // a score above the threshold asks for no cut-out, and the refined match stays.
+                Assert.Equal(refinedFirst ? 4 : 0, Degrees((IMatch)results.ResultCollection[0]), 0.6);
+                Assert.Equal(cutOut, results.MatchImage != null);
             }
         }
 

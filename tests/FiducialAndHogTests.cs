@@ -76,6 +76,13 @@ namespace Rendario.ImageProcessing.Tests
             result = ImgProc.GetIRawImageProcessing().FiducialFinder.Find(withoutMetadata, FiducialType.AlignmentPattern);
             Assert.False(result.IsSuccessful);
             Assert.StartsWith("There is not metadata for this image.", result.FailureMessage);
+
+            // Pixels 300 times finer than the templates' shrink the image below a pixel of template.
+            MicroscopeImageQuantified fine = SceneWithCross();
+            fine.Metadata.BinaryResult.PixelSize = new Point<Length>(new Length(FlatPixelSize / 300), new Length(FlatPixelSize / 300));
+            result = ImgProc.GetIRawImageProcessing().FiducialFinder.Find(fine, FiducialType.AlignmentPattern);
+            Assert.False(result.IsSuccessful);
+            Assert.Contains("OpenCVException", result.FailureMessage);
         }
 
         [Theory]

@@ -65,9 +65,15 @@ namespace Rendario.ImageProcessing.Tests
             using (RawImage reference = ripl.Conversions.Recode(texture, 32, RawImage.Encoding.Float))
             using (RawImage moved = ripl.Conversions.Recode(movedTexture, 32, RawImage.Encoding.Float))
             using (RawImage correlation = Processing.Filters.CrossCorrelateAndFilter(moved, reference))
+            using (RawImage centred = Processing.Filters.CrossCorrelateAndFilter(moved, reference, CorrelateOptions.Center0))
+            using (RawImage self = Processing.Filters.CrossCorrelateAndFilter(moved, reference, CorrelateOptions.SelfCorrelation | CorrelateOptions.Center0))
             {
                 Assert.Equal(new Size(64, 64), correlation.Size);
-                Assert.Equal(new Point(37, 35), ripl.Statistics.MaximumPosition(correlation));
+                // Zero shift sits at (0, 0), or with Center0 in the middle.
+                Assert.Equal(new Point(5, 3), ripl.Statistics.MaximumPosition(correlation));
+                Assert.Equal(new Point(37, 35), ripl.Statistics.MaximumPosition(centred));
+                // Self correlation is the plain one, not the mutual one.
+                Assert.Equal(1.0, ripl.Statistics.QualityOfMatch(self, centred), 1e-9);
             }
         }
 

@@ -44,9 +44,11 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                         newTopGrayLevel = i;
                 }
 
-                // If both limits land on the same level, this is 0, and the division below gives
-                // infinity or NaN.
+                // If both limits land on the same level, this is 0: there is no range to stretch,
+                // and the copy is returned unchanged.
                 double oldRange = newTopGrayLevel - newBottomGrayLevel;
+                if (oldRange <= 0)
+                    return resultImg;
 
                 int imWidth = resultImg.Descriptor.Width;
                 int imHeight = resultImg.Descriptor.Height;
@@ -240,7 +242,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
             {
                 case 8:
                     {
-                        RawImage.WriteAccessor<byte> accessor = resultImg.GetWriteAccess<byte>();
+                        using RawImage.WriteAccessor<byte> accessor = resultImg.GetWriteAccess<byte>();
 
                         unsafe
                         {
@@ -260,7 +262,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                     break;
                 case 16:
                     {
-                        RawImage.WriteAccessor<ushort> accessor = resultImg.GetWriteAccess<ushort>();
+                        using RawImage.WriteAccessor<ushort> accessor = resultImg.GetWriteAccess<ushort>();
 
                         unsafe
                         {
@@ -312,7 +314,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
             // See http://docs.opencv.org/3.0-beta/doc/tutorials/core/basic_linear_transform/basic_linear_transform.html for OpenCV explanation on
             // normalization
 
-            Mat m = RawImageConverter.ToMat(image);
+            using Mat m = RawImageConverter.ToMat(image);
 
             // First validation of parameters for corectness ...
             if ((lowerLimit < 0) || (lowerLimit >= maxImageBitShade))
@@ -344,8 +346,8 @@ namespace Rendario.ImageProcessing.RawImageImplementation
         /// </summary>
         public long GetPolygonHistogramPixelCountInRange(RawImage image, List<System.Drawing.Point> polygon, int lowerLimit, int upperLimit, int histogramSize)
         {
-            Mat m = RawImageConverter.ToMat(image);
-            Mat polyMask = (Mat)Mat.Zeros(m.Size(), MatType.CV_8UC1);
+            using Mat m = RawImageConverter.ToMat(image);
+            using Mat polyMask = (Mat)Mat.Zeros(m.Size(), MatType.CV_8UC1);
 
             // Draw our outer tip polygon.
             var listOfPolygons = new List<IEnumerable<Point>>();
@@ -360,7 +362,8 @@ namespace Rendario.ImageProcessing.RawImageImplementation
 
             // Calculate the histogram using the mask.
             int[] channels = { histogramSize };
-            Rangef[] ranges = { new Rangef(lowerLimit, upperLimit) };
+            // The histogram's upper bound is exclusive, so one past upperLimit counts that value.
+            Rangef[] ranges = { new Rangef(lowerLimit, upperLimit + 1) };
             long pixelCount = 0;
             using (Mat dstHist = new Mat())
             {

@@ -73,10 +73,9 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                             (idfted.Size.Width - input1.Size.Width) / 2,
                             (idfted.Size.Height - input1.Size.Height) / 2,
                             input1.Size.Width, input1.Size.Height));
-                        // This second shuffle only touches idfted after the copy was taken, so it
-                        // does not change the returned output.
+                        // Without Center0 the crop is shuffled back, so zero shift sits at (0,0).
                         if (!options.HasFlag(CorrelateOptions.Center0))
-                            ripl.Transforms.ShuffleQuads(idfted, idfted);
+                            ripl.Transforms.ShuffleQuads(output, output);
                         return output;
                     }
                 }
@@ -166,11 +165,10 @@ namespace Rendario.ImageProcessing.RawImageImplementation
             {
                 var gaussSigma = GetGaussianSigmaEstimation(imageSpotSize, imagePixelSize);
                 var k = 0.6 * ripl.Statistics.SNR(image);
-                // When the scaled SNR is above 100 it is set to 30, not 100; below 10 it is raised
-                // to 10.
+                // The scaled SNR is clamped to 10..100.
                 if (k > 100)
                 {
-                    k = 30.0;
+                    k = 100.0;
                 }
                 else if (k < 10)
                 {

@@ -103,8 +103,9 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                                     var pos = ori / PI * bins;
 
                                     // Linear split between the two nearest bins; pos 2.3 puts 0.7
-                                    // into bin 2 and 0.3 into bin 3.
-                                    var ceil = (float)(Math.Ceiling(pos) - pos);
+                                    // into bin 2 and 0.3 into bin 3, a whole pos all into its own
+                                    // bin, and pos == bins (ori == PI) all into bin 0.
+                                    var ceil = (float)(Math.Min(Math.Floor(pos), bins - 1) + 1 - pos);
                                     var floor = 1.0f - ceil;
 
                                     var floorBin = (int)Floor(pos);

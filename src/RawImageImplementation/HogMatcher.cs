@@ -220,7 +220,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
             
             // Matches whose pattern-sized cut would leave the image keep their coarse position
             // unrefined.
-            if (matchRect.Left < 0 || matchRect.Right >= image.Size.Width || matchRect.Top < 0 || matchRect.Bottom >= image.Size.Height)
+            if (matchRect.Left < 0 || matchRect.Right > image.Size.Width || matchRect.Top < 0 || matchRect.Bottom > image.Size.Height)
                 return position;
             
             using (var cut = Ripl.Conversions.Copy(image, matchRect)) 
@@ -275,7 +275,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
             // computed.
             RawImage[] hogImages = null;
             RawImage[] hogPatterns = null;
-            RawImage corrImage;
+            RawImage corrImage = null;
             try
             {
                 var hog = new HistogramsOfGradients();
@@ -326,6 +326,11 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                         hogCorrImage?.Dispose();
                     }
                 }
+            }
+            catch
+            {
+                corrImage?.Dispose();
+                throw;
             }
             finally
             {

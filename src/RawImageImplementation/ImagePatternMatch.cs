@@ -124,7 +124,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
             bool DeteriorationCorrection, int NumberToFind, double StartAngle_rad, double EndAngle_rad,
             double IncAngle_rad)
         {
-            RIPL ripl = new RIPL();
+            using RIPL ripl = new RIPL();
 
             int DownScaleFactor = 2;
 
@@ -149,7 +149,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
 
             ImageMatchResults imr_out = new ImageMatchResults();
 
-            RIPL ripl = new RIPL();
+            using RIPL ripl = new RIPL();
 
             double RadToDeg = 180.0/Math.PI;
 
@@ -212,14 +212,15 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                     m.Rotation = new Angle(relRotation);
 
                     // The refined match is reported as Found when a deterioration cutout was
-                    // produced or none was asked for; otherwise a Failed placeholder with zero
-                    // rotation is added.
-                    if (DeteriorationCorrection && m.Score <= MatchStrategy.DeteriorationThreshold)
+                    // produced or none was asked for (correction off, or a score above the
+                    // threshold); otherwise a Failed placeholder with zero rotation is added.
+                    bool cutoutAsked = DeteriorationCorrection && m.Score <= MatchStrategy.DeteriorationThreshold;
+                    if (cutoutAsked)
                     {
                         MatchImage = CreateCutoutFromRotatedMatch(patternImage, inputImage, m);
                     }
 
-                    if (MatchImage != null || !DeteriorationCorrection)
+                    if (MatchImage != null || !cutoutAsked)
                     {
                         imr_out.MatchImage = MatchImage;
                         imr_out.Add(m, SuccesStatus.Found);

@@ -488,8 +488,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
             }
             #endregion Check parameters
 
-            // Exceptions are caught into FailureMessage, but IsSuccessful was already set true
-            // above and is left unchanged here.
+            // Exceptions are caught into FailureMessage and the result is flagged as failed.
             try
             {
                 //Crop template image
@@ -565,6 +564,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
             }
             catch (Exception exc)
             {
+                fiducialFinderStruct.IsSuccessful = false;
                 fiducialFinderStruct.FailureMessage = exc.ToString();
             }
         }
@@ -624,7 +624,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                 FindCenterXYMaximumMatchingScore(originalMat, templateMat, zoomX, zoomY, out centerXFlat, out centerYFlat, out maximumMatchingScoreFlat);
 
                 //*** Create and initialize values ***
-                OpenCvSharp.Mat fliHorizontalOriginalMat = new OpenCvSharp.Mat(originalMat.Rows, originalMat.Cols, OpenCvSharp.MatType.CV_8UC1); //Create a new Mat object. Initialize
+                using OpenCvSharp.Mat fliHorizontalOriginalMat = new OpenCvSharp.Mat(originalMat.Rows, originalMat.Cols, OpenCvSharp.MatType.CV_8UC1); //Create a new Mat object. Initialize
 
                 //*** Create and initialize values ***
                 int centerXFliped = 0;
@@ -632,7 +632,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                 double maximumMatchingScoreFliped = 0;
 
                 //***Horizontal flip original image
-                fliHorizontalOriginalMat = originalMat.Flip(OpenCvSharp.FlipMode.Y);
+                OpenCvSharp.Cv2.Flip(originalMat, fliHorizontalOriginalMat, OpenCvSharp.FlipMode.Y);
 
                 //*** Match template by horizontally flipped image to get xy-center coordinate and maximun matching score####
                 FindCenterXYMaximumMatchingScore(fliHorizontalOriginalMat, templateMat, zoomX, zoomY, out centerXFliped, out centerYFliped, out maximumMatchingScoreFliped);
@@ -642,10 +642,10 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                 int centerXNew = RoundUpIntegerDivision(centerXFlat + fliHorizontalDistance, 2);
 
                 //*** Create and initialize values ***
-                OpenCvSharp.Mat fliVerticalOriginalMat = new OpenCvSharp.Mat(originalMat.Rows, originalMat.Cols, OpenCvSharp.MatType.CV_8UC1); //Create a new Mat object. Initialize
+                using OpenCvSharp.Mat fliVerticalOriginalMat = new OpenCvSharp.Mat(originalMat.Rows, originalMat.Cols, OpenCvSharp.MatType.CV_8UC1); //Create a new Mat object. Initialize
 
                 //***Vertical flip original image
-                fliVerticalOriginalMat = originalMat.Flip(OpenCvSharp.FlipMode.X);
+                OpenCvSharp.Cv2.Flip(originalMat, fliVerticalOriginalMat, OpenCvSharp.FlipMode.X);
 
                 //*** Create and initialize values ***
                 int centerXFliV = 0;
@@ -703,7 +703,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
             FindCenterXYMaximumMatchingScore(originalMat, templateMat, zoomX, zoomY, out centerXFlat, out centerYFlat, out maximumMatchingScoreFlat);
 
             //*** Create and initialize values ***
-            OpenCvSharp.Mat fliHorizontalOriginalMat = new OpenCvSharp.Mat(originalMat.Rows, originalMat.Cols, OpenCvSharp.MatType.CV_8UC1); //Create a new Mat object. Initialize
+            using OpenCvSharp.Mat fliHorizontalOriginalMat = new OpenCvSharp.Mat(originalMat.Rows, originalMat.Cols, OpenCvSharp.MatType.CV_8UC1); //Create a new Mat object. Initialize
 
             //*** Create and initialize values ***
             int centerXFliped = 0;
@@ -711,7 +711,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
             double maximumMatchingScoreFliped = 0;
 
             //***Horizontal flip original image
-            fliHorizontalOriginalMat = originalMat.Flip(OpenCvSharp.FlipMode.Y);
+            OpenCvSharp.Cv2.Flip(originalMat, fliHorizontalOriginalMat, OpenCvSharp.FlipMode.Y);
 
             //*** Match template by horizontally flipped image to get xy-center coordinate and maximun matching score####
             FindCenterXYMaximumMatchingScore(fliHorizontalOriginalMat, templateMat, zoomX, zoomY, out centerXFliped, out centerYFliped, out maximumMatchingScoreFliped);
@@ -721,10 +721,10 @@ namespace Rendario.ImageProcessing.RawImageImplementation
             centerXNew = RoundUpIntegerDivision(centerXFlat + fliHorizontalDistance, 2);
 
             //*** Create and initialize values ***
-            OpenCvSharp.Mat fliVerticalOriginalMat = new OpenCvSharp.Mat(originalMat.Rows, originalMat.Cols, OpenCvSharp.MatType.CV_8UC1); //Create a new Mat object. Initialize
+            using OpenCvSharp.Mat fliVerticalOriginalMat = new OpenCvSharp.Mat(originalMat.Rows, originalMat.Cols, OpenCvSharp.MatType.CV_8UC1); //Create a new Mat object. Initialize
 
             //***Vertical flip original image
-            fliVerticalOriginalMat = originalMat.Flip(OpenCvSharp.FlipMode.X);
+            OpenCvSharp.Cv2.Flip(originalMat, fliVerticalOriginalMat, OpenCvSharp.FlipMode.X);
 
             //*** Create and initialize values ***
             int centerXFliV = 0;
@@ -886,12 +886,14 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                 }
 
                 //*** Standarize template1 ***
-                OpenCvSharp.Mat template1 = OpenCvSharp.Extensions.BitmapConverter.ToMat(templateBitmap1);
-                OpenCvSharp.Mat templateMat1 = StandardizeMat(template1, true);
+                using OpenCvSharp.Mat template1 = OpenCvSharp.Extensions.BitmapConverter.ToMat(templateBitmap1);
+                templateBitmap1.Dispose();
+                using OpenCvSharp.Mat templateMat1 = StandardizeMat(template1, true);
 
                 //*** Standarize template2 ***
-                OpenCvSharp.Mat template2 = OpenCvSharp.Extensions.BitmapConverter.ToMat(templateBitmap2);
-                OpenCvSharp.Mat templateMat2 = StandardizeMat(template2, true);
+                using OpenCvSharp.Mat template2 = OpenCvSharp.Extensions.BitmapConverter.ToMat(templateBitmap2);
+                templateBitmap2.Dispose();
+                using OpenCvSharp.Mat templateMat2 = StandardizeMat(template2, true);
 
                 //*** Set parameters to the original image size ***
 
@@ -910,7 +912,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
 
                 #endregion Process it accorind to tilt or flat frame
 
-                OpenCvSharp.Mat originalMat = RawImageConverter.ToMat(originalAdorned.Image);
+                using OpenCvSharp.Mat originalMat = RawImageConverter.ToMat(originalAdorned.Image);
 
                 // Images with fewer than 400 external edge contours are rejected before any
                 // matching.
@@ -925,7 +927,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                 {
                     OpenCvSharp.Size size = new OpenCvSharp.Size(width, height);
                     OpenCvSharp.Cv2.Resize(originalMat, originalDisplayMat, size, 0, 0, OpenCvSharp.InterpolationFlags.Linear);
-                    OpenCvSharp.Mat originalMat_ = StandardizeMat(originalDisplayMat, false);
+                    using OpenCvSharp.Mat originalMat_ = StandardizeMat(originalDisplayMat, false);
 
                     GetXYCenterCoordinates(originalMat_, templateMat1, templateMat2, zoomX, zoomY, pixelSizeXOriginal, originalWidth, originalHeight, out fiducialFinderResult);
                 }
@@ -985,8 +987,8 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                 }
 
                 //*** Standarize template ***
-                OpenCvSharp.Mat templateOpenCv = OpenCvSharp.Extensions.BitmapConverter.ToMat(templateBitmap);
-                OpenCvSharp.Mat templateMat = StandardizeMat(templateOpenCv, true);
+                using OpenCvSharp.Mat templateOpenCv = OpenCvSharp.Extensions.BitmapConverter.ToMat(templateBitmap);
+                using OpenCvSharp.Mat templateMat = StandardizeMat(templateOpenCv, true);
 
                 //*** Set parameters to the original image size ***
 
@@ -1002,7 +1004,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
 
                 #endregion Process it accorind to tilt or flat frame
 
-                OpenCvSharp.Mat originalMat = RawImageConverter.ToMat(originalAdorned.Image);
+                using OpenCvSharp.Mat originalMat = RawImageConverter.ToMat(originalAdorned.Image);
 
                 if (IsOriginalImageValid(originalMat) == false)
                 {
@@ -1015,7 +1017,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                 {
                     OpenCvSharp.Size size = new OpenCvSharp.Size(width, height);
                     OpenCvSharp.Cv2.Resize(originalMat, originalDisplayMat, size, 0, 0, OpenCvSharp.InterpolationFlags.Linear);
-                    OpenCvSharp.Mat originalMat_ = StandardizeMat(originalDisplayMat, false);
+                    using OpenCvSharp.Mat originalMat_ = StandardizeMat(originalDisplayMat, false);
 
                     GetXYCenterCoordinatesByTemplateImage(originalMat_, templateMat, zoomX, zoomY, pixelSizeXOriginal, originalWidth, originalHeight, out fiducialFinderResult);
                 }
@@ -1038,10 +1040,11 @@ namespace Rendario.ImageProcessing.RawImageImplementation
         {
             bool valid = false;
             
-            OpenCvSharp.Mat original_gaussianDst = new OpenCvSharp.Mat();
-            OpenCvSharp.Mat original_cannyDst = new OpenCvSharp.Mat();
+            using OpenCvSharp.Mat original_gaussianDst = new OpenCvSharp.Mat();
+            using OpenCvSharp.Mat original_cannyDst = new OpenCvSharp.Mat();
+            using OpenCvSharp.Mat originalCopy = originalMat.Clone();
 
-            OpenCvSharp.Cv2.GaussianBlur(originalMat.Clone(), original_gaussianDst, new OpenCvSharp.Size(gaussianKernelSizeOriginal * 3, gaussianKernelSizeOriginal * 3), 3, 3);
+            OpenCvSharp.Cv2.GaussianBlur(originalCopy, original_gaussianDst, new OpenCvSharp.Size(gaussianKernelSizeOriginal * 3, gaussianKernelSizeOriginal * 3), 3, 3);
             OpenCvSharp.Cv2.Canny(original_gaussianDst, original_cannyDst, cannyThreshold, cannyThreshold * 3, 3);
 
             OpenCvSharp.Point[][] contours;

@@ -80,7 +80,8 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                             // The bytes are copied in their stored order, then channel 0 and
                             // channel 2 are swapped, so the result has R and B in the opposite
                             // order from the source.
-                            return CreateMatFromRawImage<Color>(src, OpenCvSharp.MatType.CV_8UC3).CvtColor(OpenCvSharp.ColorConversionCodes.BGR2RGB, 3);
+                            using (var stored = CreateMatFromRawImage<Color>(src, OpenCvSharp.MatType.CV_8UC3))
+                                return stored.CvtColor(OpenCvSharp.ColorConversionCodes.BGR2RGB, 3);
 
                         default:
                             throw new NotSupportedException(string.Format("Raw image encoding {0} with {1} bits is not supported", src.Descriptor.Encoding, src.Descriptor.Bits));

@@ -37,7 +37,8 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                     }
 
                     // The trend is saved before the loop below overwrites trendImage in place.
-                    trendImage.ToBitmap().Save(trendImageSavePath);
+                    using (var trendBitmap = trendImage.ToBitmap())
+                        trendBitmap.Save(trendImageSavePath);
                 }
                 var bits = trendImage.Descriptor.Bits;
                 switch (bits)
@@ -131,21 +132,28 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                 return image;
             }
 
+            using var imageBitmap = image.ToBitmap();
+            using var imageMat = imageBitmap.ToMat();
             if (detectVerticalEdges & detectHorizontalEdges)
             {
-                var BorderMatX = Sobel(image.ToBitmap().ToMat(), 1, 0, kernelSize, shiftAndScale);
-                var BorderMatY = Sobel(image.ToBitmap().ToMat(), 0, 1, kernelSize, shiftAndScale);
-                var mat = new Mat();
+                using var BorderMatX = Sobel(imageMat, 1, 0, kernelSize, shiftAndScale);
+                using var BorderMatY = Sobel(imageMat, 0, 1, kernelSize, shiftAndScale);
+                using var mat = new Mat();
                 // Both directions are averaged with equal weights, not combined as a gradient
                 // magnitude.
                 Cv2.AddWeighted(BorderMatX, 0.5, BorderMatY, 0.5, 0, mat);
-                return new Imaging.RawImage(mat.ToBitmap());
+                using var edgesBitmap = mat.ToBitmap();
+                return new Imaging.RawImage(edgesBitmap);
             }
             else if (detectVerticalEdges)
             {
-                return new Imaging.RawImage(Sobel(image.ToBitmap().ToMat(), 1, 0, kernelSize, shiftAndScale).ToBitmap());
+                using var verticalEdges = Sobel(imageMat, 1, 0, kernelSize, shiftAndScale);
+                using var verticalBitmap = verticalEdges.ToBitmap();
+                return new Imaging.RawImage(verticalBitmap);
             }
-            return new Imaging.RawImage(Sobel(image.ToBitmap().ToMat(), 0, 1, kernelSize, shiftAndScale).ToBitmap());
+            using var horizontalEdges = Sobel(imageMat, 0, 1, kernelSize, shiftAndScale);
+            using var horizontalBitmap = horizontalEdges.ToBitmap();
+            return new Imaging.RawImage(horizontalBitmap);
         }
 
         /// <summary>
@@ -212,8 +220,10 @@ namespace Rendario.ImageProcessing.RawImageImplementation
         /// </summary>
         public double SqrtOfSumOfSqrPixels(Imaging.RawImage image)
         {
-            Mat imageMat = new Mat();
-            BitmapConverter.ToMat(image.ToBitmap()).ConvertTo(imageMat, MatType.CV_8UC1, 1, 0);
+            using Mat imageMat = new Mat();
+            using var imageBitmap = image.ToBitmap();
+            using var bitmapMat = BitmapConverter.ToMat(imageBitmap);
+            bitmapMat.ConvertTo(imageMat, MatType.CV_8UC1, 1, 0);
 
             var rowNums = imageMat.Rows;
             var colNums = imageMat.Cols;

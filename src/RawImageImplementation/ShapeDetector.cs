@@ -50,10 +50,13 @@ namespace Rendario.ImageProcessing.RawImageImplementation
             SourceBitmap = null;
             ContourBitmap = null;
             DilationBitmap = null;
+            mContourBitmap?.Dispose();
             mContourBitmap = null;
 
             // Get the image with conversion
-            Mat src = rawImg.ToBitmap().ToMat();
+            using Bitmap sourceImage = rawImg.ToBitmap();
+            using Mat fullImage = sourceImage.ToMat();
+            Mat src = fullImage;
 
             // Crop image
             CropImage(ref src, roiRect);
@@ -65,9 +68,8 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                 SourceBitmap = BitmapConverter.ToBitmap(src);
 
             // Edge detection with canny or local adaptive threshold
-            Mat edges = new Mat();
-            // mUseCanny is only switched on by RunIsShapeInCenter and never switched off, so later
-            // calls on the same instance keep using Canny.
+            using Mat edges = new Mat();
+            // mUseCanny is switched on by RunIsShapeInCenter for its own run only.
             if (mUseCanny) OpenCvSharp.Cv2.Canny(src, edges, 10, 30, 3, false);
             else OpenCvSharp.Cv2.AdaptiveThreshold(src, edges, 255, AdaptiveThresholdTypes.GaussianC, ThresholdTypes.BinaryInv, 11, 2);
 
@@ -75,10 +77,10 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                 ThresholdBitmap = BitmapConverter.ToBitmap(edges);
 
             // Dilation
-            Mat kValElement = OpenCvSharp.Cv2.GetStructuringElement(MorphShapes.Rect,
+            using Mat kValElement = OpenCvSharp.Cv2.GetStructuringElement(MorphShapes.Rect,
                                                  new Size(2 * mDilation + 1, 2 * mDilation + 1),
                                                  new OpenCvSharp.Point(mDilation, mDilation));
-            Mat dilationResult = new Mat();
+            using Mat dilationResult = new Mat();
             OpenCvSharp.Cv2.Dilate(edges, dilationResult, kValElement);
 
             if (saveDebugImages)
@@ -131,6 +133,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
         {
             mUseCanny = true;
             var area = Run(rawImg, areaThresh, roiRect, falsePositiveCheckPoint, saveDebugImages);
+            mUseCanny = false;
             if (area > 0 && mResultHull != null)
             {
                 // The hull is in ROI coordinates, so the centre of the full image is taken there too.

@@ -239,13 +239,13 @@ namespace Rendario.ImageProcessing.RawImageImplementation
 
                     Point newpt = new Point(pt.X - 1, pt.Y);
 
-                    if (newpt.X > 0 && corrWriteAcc[newpt] < maxVal && corrWriteAcc[newpt] > minValue)
+                    if (newpt.X >= 0 && corrWriteAcc[newpt] < maxVal && corrWriteAcc[newpt] > minValue)
                     {
                         queue.Enqueue(newpt); corrWriteAcc[newpt] = minValue;
                     }
 
                     newpt = new Point(pt.X, pt.Y - 1);
-                    if (newpt.Y > 0 && corrWriteAcc[newpt] < maxVal && corrWriteAcc[newpt] > minValue)
+                    if (newpt.Y >= 0 && corrWriteAcc[newpt] < maxVal && corrWriteAcc[newpt] > minValue)
                     {
                         queue.Enqueue(newpt); corrWriteAcc[newpt] = minValue;
                     }
@@ -264,14 +264,14 @@ namespace Rendario.ImageProcessing.RawImageImplementation
 
                     // diagonal neighbours
                     newpt = new Point(pt.X - 1, pt.Y - 1);
-                    if (newpt.X > 0 && newpt.Y > 0 && corrWriteAcc[newpt] < maxVal && corrWriteAcc[newpt] > minValue)
+                    if (newpt.X >= 0 && newpt.Y >= 0 && corrWriteAcc[newpt] < maxVal && corrWriteAcc[newpt] > minValue)
                     {
                         queue.Enqueue(newpt);
                         corrWriteAcc[newpt] = minValue;
                     }
 
                     newpt = new Point(pt.X + 1, pt.Y - 1);
-                    if (newpt.X < width && newpt.Y > 0 && corrWriteAcc[newpt] < maxVal && corrWriteAcc[newpt] > minValue)
+                    if (newpt.X < width && newpt.Y >= 0 && corrWriteAcc[newpt] < maxVal && corrWriteAcc[newpt] > minValue)
                     {
                         queue.Enqueue(newpt); corrWriteAcc[newpt] = minValue;
                     }
@@ -283,7 +283,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                     }
 
                     newpt = new Point(pt.X - 1, pt.Y + 1);
-                    if (newpt.X > 0 && newpt.Y < height && corrWriteAcc[newpt] < maxVal && corrWriteAcc[newpt] > minValue)
+                    if (newpt.X >= 0 && newpt.Y < height && corrWriteAcc[newpt] < maxVal && corrWriteAcc[newpt] > minValue)
                     {
                         queue.Enqueue(newpt); corrWriteAcc[newpt] = minValue;
                     }

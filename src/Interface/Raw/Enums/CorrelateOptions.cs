@@ -11,10 +11,10 @@ namespace Rendario.ImageProcessing.Interface.Raw.Enums
         None = 0x0,
         MutualCorrelation = 0x1,
         /// <summary>
-        /// SelfCorrelation shares the value 0x1 with MutualCorrelation, so the two cannot be told
-        /// apart at run time.
+        /// SelfCorrelation has a bit of its own, so it selects the plain correlation rather than
+        /// the mutual one.
         /// </summary>
-        SelfCorrelation = 0x1,
+        SelfCorrelation = 0x10,
         Center0 = 0x2,
         FourierTransformedOutput = 0x4,
         /// <summary>
