@@ -74,7 +74,7 @@ internal class Parabola
         {
             for (i = 0; i < Points.Length; i++)
             {
-                if (!bIgnore00 || Math.Abs(Points[i].X) > epsilon || Math.Abs(Points[i].Y) > epsilon)
+                if (IsFitted(Points[i], bIgnore00))
                 {
                     Sx += Points[i].X;
                     Sxe2 += Points[i].X * Points[i].X;
@@ -107,17 +107,12 @@ internal class Parabola
                 bValid = true;
                 //correlation coefficient.
                 // Points left out of the fit are left out of R2 as well.
-                double sum = 0, sumofsquare = 0, sumresid = 0; int n = Points.Length; double temp = 0;
+                double sum = 0, sumresid = 0; int n = Points.Length; double temp = 0;
+                // Despite its name, sumofsquare holds the mean of the fitted Y values.
+                double sumofsquare = Sy / N;
                 for (i = 0; i < n; i++)
                 {
-                    if (!bIgnore00 || Math.Abs(Points[i].X) > epsilon || Math.Abs(Points[i].Y) > epsilon)
-                        sumofsquare += Points[i].Y;
-                }
-                // Despite its name, sumofsquare now holds the mean of Y.
-                sumofsquare = sumofsquare / N;
-                for (i = 0; i < n; i++)
-                {
-                    if (!bIgnore00 || Math.Abs(Points[i].X) > epsilon || Math.Abs(Points[i].Y) > epsilon)
+                    if (IsFitted(Points[i], bIgnore00))
                     {
                         sum += ((Points[i].Y - sumofsquare) * (Points[i].Y - sumofsquare));
                         GetY(Points[i].X, ref temp);
@@ -141,6 +136,14 @@ internal class Parabola
                 }
             }
         }
+    }
+
+    /// <summary>
+    /// A point is fitted unless bIgnore00 is set and the point lies at the origin.
+    /// </summary>
+    private bool IsFitted(System.Drawing.PointF point, bool bIgnore00)
+    {
+        return !bIgnore00 || Math.Abs(point.X) > epsilon || Math.Abs(point.Y) > epsilon;
     }
 
     ~Parabola() { }

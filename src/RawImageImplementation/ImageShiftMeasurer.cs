@@ -1042,9 +1042,8 @@ namespace Rendario.ImageProcessing.RawImageImplementation
             
             using OpenCvSharp.Mat original_gaussianDst = new OpenCvSharp.Mat();
             using OpenCvSharp.Mat original_cannyDst = new OpenCvSharp.Mat();
-            using OpenCvSharp.Mat originalCopy = originalMat.Clone();
 
-            OpenCvSharp.Cv2.GaussianBlur(originalCopy, original_gaussianDst, new OpenCvSharp.Size(gaussianKernelSizeOriginal * 3, gaussianKernelSizeOriginal * 3), 3, 3);
+            OpenCvSharp.Cv2.GaussianBlur(originalMat, original_gaussianDst, new OpenCvSharp.Size(gaussianKernelSizeOriginal * 3, gaussianKernelSizeOriginal * 3), 3, 3);
             OpenCvSharp.Cv2.Canny(original_gaussianDst, original_cannyDst, cannyThreshold, cannyThreshold * 3, 3);
 
             OpenCvSharp.Point[][] contours;
